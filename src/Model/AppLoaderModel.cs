@@ -182,7 +182,7 @@ namespace BraroNor.Automotive.AppLoader.Model
                 if (this.test) {
                     alViewState.P1 = p1.Duration;
                     alViewState.P2 = p2.Duration;
-                    alViewState.P3 = p3.Duration;
+                    alViewState.P3 = (p3 != null) ? p3.Duration : 0;
                     alViewState.P4 = p4.Duration;
                     this.PushChanges();
  
@@ -481,7 +481,7 @@ namespace BraroNor.Automotive.AppLoader.Model
                     this.logger.WriteLine(LogType.Warning, "Skipping subdir " + subdir + " - not below ..");
                     continue;
                 }
-                if (!d.Exists) {
+                if (!Directory.Exists("../" + subdir)) {
                     this.logger.WriteLine(LogType.Info, "Creating ../" + subdir);
 				    d.CreateSubdirectory(subdir);
 			    }
