@@ -44,6 +44,7 @@ namespace BraroNor.Automotive.AppLoader.Model
         private bool                cancelled = false;
         private Button              btnCancel;
         private Thread              thread = null;
+        private Exception           fetchError = null;
 
         protected ProgressDialog    progressDlg = null;
 
@@ -598,7 +599,14 @@ namespace BraroNor.Automotive.AppLoader.Model
                 ResourceManager rm = new ResourceManager("AppLoader.LangRes.Messages", Assembly.GetExecutingAssembly());
                 progressDlg.Message = rm.GetString("PleaseWait");
 			    progressDlg.AllowCancel = this.allowCancel;
-                ThreadStart thrStart = new ThreadStart (FetchBlobFiles);
+                // an error of the fetch is handed back to this thread and rethrown below
+                ThreadStart thrStart = delegate {
+                    try { FetchBlobFiles(); }
+                    catch (Exception e) {
+                        fetchError = e;
+                        try { progressDlg.evDoneWorking.Set(); } catch {}
+                    }
+                };
                 thread = new Thread (thrStart);
                 thread.Start();
                 progressDlg.ShowDialog();
@@ -615,6 +623,9 @@ namespace BraroNor.Automotive.AppLoader.Model
                         try { thread.Abort(); } catch {}
                         return 1;
                     }
+                }
+                if (fetchError != null) {
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(fetchError).Throw();
                 }
 			}
             return 0;
@@ -650,45 +661,53 @@ namespace BraroNor.Automotive.AppLoader.Model
         private void CheckForNewDB (Object source, EventArgs e){
             if (!checkRunning) {
                 checkRunning = true;
-                logger.WriteLine (LogType.Info, "Checking for new DB (" + DateTime.Now + ")");
-                Database rodb = new Database("DRIVER={" + applId + "};" +
-                                     "DATABASE=" + applId + "_rw@" + dbhost + ";" +
-                                     "UID=" + applId + ";" +
-                                     "PWD=" + applId + ";");
-
-                IDataReader dbReader = rodb.Query ("select name from " + viewname + "_name_v");
-                dbReader.Read();
-                rodbName = dbReader ["name"].ToString();
-                dbReader.Close();
-                rodb.Dispose();
-
-                AppSettingsManager apsm = AppSettingsManager.GetManager();
-                if (apsm.GetValue ("rodbName") != rodbName) {
-                    rodb = new Database("DRIVER={" + applId + "};" +
-                                         "DATABASE=" + rodbName + "@" + dbhost + ";" +
+                try {
+                    logger.WriteLine (LogType.Info, "Checking for new DB (" + DateTime.Now + ")");
+                    Database rodb = new Database("DRIVER={" + applId + "};" +
+                                         "DATABASE=" + applId + "_rw@" + dbhost + ";" +
                                          "UID=" + applId + ";" +
                                          "PWD=" + applId + ";");
-                    dbReader = rodb.Query ("select increment from dual");
+
+                    IDataReader dbReader = rodb.Query ("select name from " + viewname + "_name_v");
                     dbReader.Read();
-                    Match matcher = Regex.Match (((dbReader ["increment"]).ToString()), @"[a-zA-Z]*(?<year>[0-9]{4})(?<month>[0-9]{2})(?<day>[0-9]{2})");
-                    DateTime versionTime = new DateTime (Convert.ToInt32 (matcher.Groups["year"].ToString()),
-                                                        Convert.ToInt32 (matcher.Groups["month"].ToString()),
-                                                        Convert.ToInt32 (matcher.Groups["day"].ToString()));
-
-                    // notify user of change and shutdown
-                    ResourceManager rm = new ResourceManager("AppLoader.LangRes.Messages", Assembly.GetExecutingAssembly());
-
-                    MessageBox.Show(String.Format(rm.GetString("UpdateRestartMessage"), versionTime.ToString("D")), rm.GetString("UpdateTitle"));
+                    rodbName = dbReader ["name"].ToString();
                     dbReader.Close();
                     rodb.Dispose();
-                    logger.WriteLine(LogType.Info, "A new database has been detected (" + versionTime.ToString("D") + ")");
 
-                    // kickstart the timer so that we keep getting notifications
-                    System.Windows.Forms.Timer dbTimer = (System.Windows.Forms.Timer) source;
-                    dbTimer.Enabled = false;
-                    dbTimer.Enabled = true;
+                    AppSettingsManager apsm = AppSettingsManager.GetManager();
+                    if (apsm.GetValue ("rodbName") != rodbName) {
+                        rodb = new Database("DRIVER={" + applId + "};" +
+                                             "DATABASE=" + rodbName + "@" + dbhost + ";" +
+                                             "UID=" + applId + ";" +
+                                             "PWD=" + applId + ";");
+                        dbReader = rodb.Query ("select increment from dual");
+                        dbReader.Read();
+                        Match matcher = Regex.Match (((dbReader ["increment"]).ToString()), @"[a-zA-Z]*(?<year>[0-9]{4})(?<month>[0-9]{2})(?<day>[0-9]{2})");
+                        DateTime versionTime = new DateTime (Convert.ToInt32 (matcher.Groups["year"].ToString()),
+                                                            Convert.ToInt32 (matcher.Groups["month"].ToString()),
+                                                            Convert.ToInt32 (matcher.Groups["day"].ToString()));
+
+                        // notify user of change and shutdown
+                        ResourceManager rm = new ResourceManager("AppLoader.LangRes.Messages", Assembly.GetExecutingAssembly());
+
+                        MessageBox.Show(String.Format(rm.GetString("UpdateRestartMessage"), versionTime.ToString("D")), rm.GetString("UpdateTitle"));
+                        dbReader.Close();
+                        rodb.Dispose();
+                        logger.WriteLine(LogType.Info, "A new database has been detected (" + versionTime.ToString("D") + ")");
+
+                        // kickstart the timer so that we keep getting notifications
+                        System.Windows.Forms.Timer dbTimer = (System.Windows.Forms.Timer) source;
+                        dbTimer.Enabled = false;
+                        dbTimer.Enabled = true;
+                    }
                 }
-				checkRunning = false;
+                catch (Exception ex) {
+                    // a failed check is logged and the next tick checks again
+                    logger.WriteLine (LogType.Error, ex.Message);
+                }
+                finally {
+                    checkRunning = false;
+                }
             }
         }
 	}

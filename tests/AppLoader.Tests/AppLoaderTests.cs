@@ -5,6 +5,7 @@ using System.Data.Odbc;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BraroNor.Automotive.AppLoader.Controller;
 using BraroNor.Automotive.AppLoader.Model;
 using Xunit;
@@ -117,6 +118,84 @@ namespace BraroNor.Automotive.AppLoader.Tests
 			}
 		}
 
+		[Fact]
+		public void DebugModeShowsTheTimingsOfAnUpToDateInstall()
+		{
+			using( Install install = new Install( Tbwin ) )
+			{
+				Assert.Equal( 0, install.Run( "-applid", "demo", "-norun", "-silent" ) );
+				using( Process run = install.Start( "-applid", "demo", "-debug" ) )
+				{
+					try
+					{
+						// Run is clicked until the timings show; nothing was fetched, so P3 is 0.
+						Assert.True( Until( () => XDoTool( "search", "--onlyvisible", "--name", "^P3 fetching files: 0[.,]000 s$" ),
+						                    "search", "--onlyvisible", "--name", "^Run$", "mousemove", "--window", "%1", "5", "5", "click", "1" ) );
+					}
+					finally
+					{
+						run.Kill();
+					}
+				}
+				Assert.DoesNotContain( "Error", install.Log() );
+			}
+		}
+
+		[Fact]
+		public void FileThatCannotBeWrittenBehindTheProgressDialogFailsTheRun()
+		{
+			string before = CurrentDatabase();
+			try
+			{
+				Rows( "demo_rw", "update database_name set name = ?", "demo_20261215" );
+				using( Install install = new Install( Tbwin ) )
+				{
+					List<object[]> files = Rows( "demo_20261215", "select subdir, file_name from loader_files_v" );
+					Assert.True( files.Count > 10 );
+					Directory.CreateDirectory( install.Root + "/" + files.Last()[ 0 ] + files.Last()[ 1 ] );
+					using( Process run = install.Start( "-applid", "demo", "-norun" ) )
+					{
+						Assert.True( Until( () => run.HasExited ), "AppLoader did not end" );
+						Assert.Equal( 1, run.ExitCode );
+					}
+					Assert.Contains( "Error: System.UnauthorizedAccessException", install.Log() );
+				}
+			}
+			finally
+			{
+				Rows( "demo_rw", "update database_name set name = ?", before );
+			}
+		}
+
+		[Fact]
+		public void PollingGoesOnAfterACheckFails()
+		{
+			string before = CurrentDatabase();
+			string command = (string) Rows( before, "select command from loader_exec_v" )[ 0 ][ 0 ];
+			try
+			{
+				Rows( before, "update loader_exec_v set command = ?", "demoapp.exe 8 " + before );
+				using( Install install = new Install( Tbwin ) )
+				using( Process run = install.Start( "-applid", "demo", "-silent", "-poll", "1" ) )
+				{
+					Assert.True( Until( () => install.Log().Contains( "Checking for new DB" ) ) );
+					Rows( "demo_rw", "update database_name set name = ?", "nosuch" );
+					Assert.True( Until( () => install.Log().Contains( "nosuch@localhost" ) || run.HasExited ) );
+					Rows( "demo_rw", "update database_name set name = ?", before );
+					Assert.True( Until( () => run.HasExited ), "AppLoader did not end" );
+
+					Assert.Equal( 0, run.ExitCode );
+					string log = install.Log();
+					Assert.Contains( "Info: Checking for new DB", log.Substring( log.LastIndexOf( "nosuch@localhost" ) ) );
+				}
+			}
+			finally
+			{
+				Rows( "demo_rw", "update database_name set name = ?", before );
+				Rows( before, "update loader_exec_v set command = ?", command );
+			}
+		}
+
 		[Theory]
 		[InlineData( null, "demo", "database", "tbwin.ini" )]
 		[InlineData( "[general]\nLANGUAGE=en\n", "demo", "database", "Error: tbwin.ini is corrupt" )]
@@ -138,6 +217,43 @@ namespace BraroNor.Automotive.AppLoader.Tests
 		private static string CurrentDatabase()
 		{
 			return( (string) Rows( "demo_rw", "select name from database_name_v" )[ 0 ][ 0 ] );
+		}
+
+		/// <summary>
+		/// Waits up to a minute for done, pressing Escape on the message boxes meanwhile, and
+		/// then the xdotool commands of press.
+		/// </summary>
+		private static bool Until( Func<bool> done, params string[] press )
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			while( !done() )
+			{
+				if( watch.Elapsed.TotalSeconds > 60 )
+				{
+					return( false );
+				}
+				XDoTool( new string[] { "key", "Escape" }.Concat( press ).ToArray() );
+				Thread.Sleep( 500 );
+			}
+			return( true );
+		}
+
+		/// <summary>
+		/// Runs xdotool on the tests' display; false when it fails or finds no window.
+		/// </summary>
+		private static bool XDoTool( params string[] args )
+		{
+			ProcessStartInfo start = new ProcessStartInfo( "xdotool", String.Join( " ", args.Select( arg => "\"" + arg + "\"" ) ) );
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			start.RedirectStandardError = true;
+			using( Process process = Process.Start( start ) )
+			{
+				process.StandardOutput.ReadToEnd();
+				process.StandardError.ReadToEnd();
+				process.WaitForExit();
+				return( 0 == process.ExitCode );
+			}
 		}
 
 		/// <summary>
@@ -187,14 +303,19 @@ namespace BraroNor.Automotive.AppLoader.Tests
 
 			public int Run( params string[] args )
 			{
-				ProcessStartInfo start = new ProcessStartInfo( "mono", "\"" + typeof( AppLoaderController ).Assembly.Location + "\" " + String.Join( " ", args ) );
-				start.WorkingDirectory = Bin;
-				start.UseShellExecute = false;
-				using( Process process = Process.Start( start ) )
+				using( Process process = Start( args ) )
 				{
 					Assert.True( process.WaitForExit( 60000 ), "AppLoader did not end" );
 					return( process.ExitCode );
 				}
+			}
+
+			public Process Start( params string[] args )
+			{
+				ProcessStartInfo start = new ProcessStartInfo( "mono", "\"" + typeof( AppLoaderController ).Assembly.Location + "\" " + String.Join( " ", args ) );
+				start.WorkingDirectory = Bin;
+				start.UseShellExecute = false;
+				return( Process.Start( start ) );
 			}
 
 			/// <summary>
