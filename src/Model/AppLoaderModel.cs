@@ -130,6 +130,14 @@ namespace BraroNor.Automotive.AppLoader.Model
             set { dbPollInterval = value; }
         } 
 
+        // the database password: the dbPassword setting, else the applId
+        private string DBPassword {
+            get {
+                string password = AppSettingsManager.GetManager().GetValue("dbPassword");
+                return (password != null) ? password : this.applId;
+            }
+        }
+
         public delegate void PushChangesToView(ModelViewState alViewState);
         public PushChangesToView PushViewChanges;
         
@@ -161,7 +169,7 @@ namespace BraroNor.Automotive.AppLoader.Model
                 this.rw_db = new Database("DRIVER={" + this.applId + "};" +
 				                        "DATABASE=" + this.applId + "_rw@" + this.dbhost + ";" +
 				                        "UID=" + this.applId + ";" +
-				                        "PWD=" + this.applId + ";");
+				                        "PWD=" + this.DBPassword + ";");
                 DisplayOnlineUpdateErrors();
 				this.BuildTree();
                 p2.Stop();
@@ -384,7 +392,7 @@ namespace BraroNor.Automotive.AppLoader.Model
             this.ro_db = new Database("DRIVER={" + this.applId + "};" +
                                 "DATABASE=" + this.rodbName + "@" + this.dbhost + ";" +
                                 "UID=" + this.applId + ";" +
-                                "PWD=" + this.applId + ";");
+                                "PWD=" + this.DBPassword + ";");
 
             AppSettingsManager apsm = AppSettingsManager.GetManager();
             string prevDB = apsm.GetValue("rodbName");
@@ -666,7 +674,7 @@ namespace BraroNor.Automotive.AppLoader.Model
                     Database rodb = new Database("DRIVER={" + applId + "};" +
                                          "DATABASE=" + applId + "_rw@" + dbhost + ";" +
                                          "UID=" + applId + ";" +
-                                         "PWD=" + applId + ";");
+                                         "PWD=" + DBPassword + ";");
 
                     IDataReader dbReader = rodb.Query ("select name from " + viewname + "_name_v");
                     dbReader.Read();
@@ -679,7 +687,7 @@ namespace BraroNor.Automotive.AppLoader.Model
                         rodb = new Database("DRIVER={" + applId + "};" +
                                              "DATABASE=" + rodbName + "@" + dbhost + ";" +
                                              "UID=" + applId + ";" +
-                                             "PWD=" + applId + ";");
+                                             "PWD=" + DBPassword + ";");
                         dbReader = rodb.Query ("select increment from dual");
                         dbReader.Read();
                         Match matcher = Regex.Match (((dbReader ["increment"]).ToString()), @"[a-zA-Z]*(?<year>[0-9]{4})(?<month>[0-9]{2})(?<day>[0-9]{2})");
