@@ -50,7 +50,7 @@ namespace BraroNor.Automotive.AppLoader.Model
 
         ModelViewState              alViewState;
 
-        private Process             process1;
+        private Process             appProcess;
 
         private StringBuilder       blobString;
         private int                 blobThreshold = 10;
@@ -65,9 +65,9 @@ namespace BraroNor.Automotive.AppLoader.Model
 		public AppLoaderModel(string dbhost, string applId, string viewname)
             : this (dbhost, applId, viewname, false)
         { } 
-       // the 4 arg ctor provides extra shhh control
+       // the 4 arg ctor provides extra silent control
 
-        public AppLoaderModel(string dbhost, string applId, string viewname, bool shhh)
+        public AppLoaderModel(string dbhost, string applId, string viewname, bool silent)
         {
 			// set up global members
 			this.dbhost = dbhost;
@@ -80,7 +80,7 @@ namespace BraroNor.Automotive.AppLoader.Model
             this.crc = new CRC32();
 			this.test = false;
 
-            silent = shhh;
+            this.silent = silent;
 
 			logger = new Logger(Logger.GetNewLogFilename());
 
@@ -652,15 +652,15 @@ namespace BraroNor.Automotive.AppLoader.Model
 		// launch the application:
 
         private void StartApplication() {
-            this.process1 = new Process();
+            this.appProcess = new Process();
             char[] split_chars = {' '};
             string[] args = this.runCommand.Split (split_chars, 2);
-            this.process1.StartInfo.FileName = @".\" + args[0];
+            this.appProcess.StartInfo.FileName = @".\" + args[0];
             if (args.Length == 2)
-                this.process1.StartInfo.Arguments = args[1];
-            this.process1.EnableRaisingEvents = true;
-            this.process1.Start();
-            this.alViewState.AppProcess = process1;
+                this.appProcess.StartInfo.Arguments = args[1];
+            this.appProcess.EnableRaisingEvents = true;
+            this.appProcess.Start();
+            this.alViewState.AppProcess = appProcess;
         }
 
         //===============================================================
