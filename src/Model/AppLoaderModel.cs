@@ -653,8 +653,7 @@ namespace BraroNor.Automotive.AppLoader.Model
 
         private void StartApplication() {
             this.appProcess = new Process();
-            char[] split_chars = {' '};
-            string[] args = this.runCommand.Split (split_chars, 2);
+            string[] args = this.runCommand.Split (new char[] {' '}, 2);
             this.appProcess.StartInfo.FileName = @".\" + args[0];
             if (args.Length == 2)
                 this.appProcess.StartInfo.Arguments = args[1];
